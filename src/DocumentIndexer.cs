@@ -157,7 +157,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         protected virtual async Task<string> CoReference(string prompt, OllamaConnectionSettings settings, string chatModel, string content)
         {
             Task<ResultModel<string>> data = new OllamaChatContext(
-                communicationTimeOut: 60000)
+                timeoutMilliseconds: 60000)
                 {
                 BaseUrl = settings.ApiUrl,
                 Temperature = 0.1f,

@@ -60,14 +60,13 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                 }
 
                 var cbMatch = cOrH.StartsWith("```");
-                // A piece starting with "---" also gets IsHeading true, since IsHeading is only
-                // the negation of the code-block check.
+                // A piece is a heading only when it is neither a code block nor front matter ("---").
                 var cbMetadata = cOrH.StartsWith("---");
                 if (Regex.IsMatch(cOrH, @"^#{1,6}\s") || cbMatch || cbMetadata)
                 {
                     sections.Add(new SectionModel()
                     {
-                        IsHeading = !cbMatch,
+                        IsHeading = !cbMatch && !cbMetadata,
                         IsCodeBlock = cbMatch,
                         IsMetadata = cbMetadata,
                         Content = cOrH.Trim()
