@@ -246,7 +246,13 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                     ? await CoReference(CoReferencingPrompt, EmbeddingGenerator.Settings, EmbeddingGenerator.Settings.ChatModel, section.Content)
                     : null;
 
-                var sectionToEmbed = (coreferenced ?? section.Content)
+                // With UseLLMToSplitLines the chat model first puts each sentence on a line of its
+                // own; a failed call leaves the text as it was.
+                var splitLines = UseLLMToSplitLines && section.IsHeading != true
+                    ? await EmbeddingGenerator.SplitTextInLines(coreferenced ?? section.Content)
+                    : null;
+
+                var sectionToEmbed = (splitLines?.Combine("\n") ?? coreferenced ?? section.Content)
                                         .Split("\n")
                                         .Select(l => l.Slim())
                                         .Where(l => l.Length > 0)
