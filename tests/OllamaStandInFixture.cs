@@ -17,7 +17,8 @@ public sealed class OllamaStandInFixture : IDisposable
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        Url = $"http://127.0.0.1:{port}";
         listener.Stop();
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
@@ -29,7 +30,7 @@ public sealed class OllamaStandInFixture : IDisposable
         {
             try
             {
-                using var client = new TcpClient("127.0.0.1", new Uri(Url).Port);
+                using var client = new TcpClient("127.0.0.1", port);
                 return;
             }
             catch (SocketException) when (tries < 100)

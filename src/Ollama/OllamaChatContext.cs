@@ -11,6 +11,7 @@ namespace QuaraNo.Common.OpenLlm.Ollama;
 public class OllamaChatContext
 {
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly int _timeoutMilliseconds;
 
     public OllamaChatContext(int timeoutMilliseconds)
@@ -77,7 +78,7 @@ public class OllamaChatContext
     public async Task<ResultModel<EmbeddingResult>> Embeddings(string text)
     {
         var reply = await Post("/api/embeddings", new JsonObject { ["model"] = EmbeddingsModel, ["prompt"] = text });
-        var data = JsonSerializer.Deserialize<EmbeddingResult>(reply, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        var data = JsonSerializer.Deserialize<EmbeddingResult>(reply, JsonOptions);
         return new ResultModel<EmbeddingResult> { Succes = true, Data = data };
     }
 
