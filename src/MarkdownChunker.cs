@@ -47,7 +47,8 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
             // ignore this, not our problem:
             // # This title is very strange # <-- this is not a heading we treat it as a normal part of the original text.
 
-            string[] codeAndHeadings = Regex.Split(content, @"(^#{1,6}\s.*$|```[\s\S]*?```)", RegexOptions.Multiline);
+            // Front matter is cut off at its closing "---" line, so text after it is a section of its own.
+            string[] codeAndHeadings = Regex.Split(content, @"(^#{1,6}\s.*$|```[\s\S]*?```|\A---[\s\S]*?^---[ \t]*\r?$)", RegexOptions.Multiline);
 
             SectionModel currentSection = null;
 

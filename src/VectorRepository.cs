@@ -68,6 +68,12 @@ public class VectorRepository<T> : IDisposable where T : class, IVectorDocument,
             // Delete then insert is not atomic, so a failed insert leaves the old document
             // removed.
             _collection.DeleteMany(v => v.Id == document.Id);
+            // Keeps the counter at or past explicit Ids, so later documents without one get no
+            // duplicate.
+            if (document.Id > Counter)
+            {
+                Counter = document.Id.Value;
+            }
         }
         else
         {

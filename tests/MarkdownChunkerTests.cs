@@ -17,6 +17,10 @@ public class MarkdownChunkerTests
         Assert.False(sections[0].IsHeading);
         Assert.Equal(new bool?[] { true, null, true, false, null }, sections.Skip(1).Select(s => s.IsHeading));
         Assert.True(sections[4].IsCodeBlock);
+
+        var intro = new MarkdownChunker().SplitByStructure("---\ntitle: Demo\n---\nIntro text.\n# Intro\n");
+        Assert.Equal(new[] { "---\ntitle: Demo\n---", "Intro text.", "# Intro" }, intro.Select(s => s.Content.Trim()));
+        Assert.Null(intro[1].IsMetadata);
     }
 
     [Fact]
