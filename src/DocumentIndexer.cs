@@ -67,7 +67,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                                                 ref int? h6,
                                                 string section) // Example ## The logo 1.1.1
         {
-            // 5. Update all parent headings
+            // Update all parent headings
             switch (heading)
             {
                 // A heading resets every deeper counter and increments its own; missing parents
@@ -184,8 +184,8 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         #endregion
         
         /// <summary>
-        /// SpliTByStructure
-        /// For every section, create a VectorDocument, covert and limit the tokens.
+        /// SplitByStructure
+        /// For every section, create a VectorDocument, convert and limit the tokens.
         /// </summary>
         /// <param name="sections"></param>
         public virtual async Task IndexDocument(List<MarkdownChunker.SectionModel> sections)
@@ -212,16 +212,16 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                     continue; // Ignore this...
                 }
                 
-                // Example: Update all parent headings
+                // Update all parent headings
                 if(section.IsHeading == true)
                 {
                     Match m = headingRegEx.Match(section.Content);
                     if (m != null && m.Success)
                     {
-                        // 1) Get the heading value
+                        // Get the heading value
                         int hValue = m.Groups[1].Length;
                         
-                        // 5. Update all parent headings
+                        // Update all parent headings
                         UpdateHeadings(hValue, ref h1, ref h2,  ref h3,  ref h4,  ref h5,  ref h6, section.Content);
                     }
                 }
@@ -293,7 +293,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                     (document.Embedding ??= new()).AddNotNull(embedding);
                 }
 
-                // 6.6) Store the vector info
+                // Store the vector info
                 VectorRepo.StoreEmbedding(document);
             }
         }
@@ -318,10 +318,10 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         {
             var ret = new List<VectorDocument>();
 
-            // 2) Build an embedding for that query
+            // Build an embedding for that query
             var queryEmbedding = await EmbeddingGenerator.GenerateEmbedding(query);
 
-            // 3) Search for the best chunks in the DB
+            // Search for the best chunks in the DB
             var results = VectorRepo.SearchNearest(queryEmbedding);
 
             // Nearest hits are widened to every stored section sharing their h1.h2 pair, then

@@ -29,7 +29,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         }
         public virtual List<SectionModel> SplitMarkdownDocumentAndCreateChunks(string markdownContent)
         {
-            // 1) Split on structured markdown features
+            // Split on structured markdown features
             var sections = SplitByStructure(markdownContent); 
 
             //Lines...
