@@ -18,10 +18,8 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
     {
         public readonly TokenLimiter TokenLimiter;
         public readonly MarkdownChunker Chunker;
-        public readonly
-
-            //embeddings:
-            OllamaEmbeddingGenerator EmbeddingGenerator;
+        //embeddings:
+        public readonly OllamaEmbeddingGenerator EmbeddingGenerator;
         
         public readonly VectorRepository<T> VectorRepo;
         public virtual System.Action<string> OnIndexLog { get; set; } = Console.WriteLine;
@@ -156,7 +154,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         /// </summary>
         protected virtual async Task<string> CoReference(string prompt, OllamaConnectionSettings settings, string chatModel, string content)
         {
-            Task<ResultModel<string>> data = new OllamaChatContext(
+            var resultModel = await new OllamaChatContext(
                 timeoutMilliseconds: 60000)
                 {
                 BaseUrl = settings.ApiUrl,
@@ -167,8 +165,6 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
             }
                 .ChatJson(content);
 
-            var resultModel = await data;
-            
             if(resultModel.Succes == true)
             {
                 var coResult = TryDeserializeObject<CoRefResult>(resultModel.Data);
@@ -316,8 +312,6 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         
         public virtual async Task<string> Query(string query)
         {
-            var ret = new List<VectorDocument>();
-
             // Build an embedding for that query
             var queryEmbedding = await EmbeddingGenerator.GenerateEmbedding(query);
 
@@ -327,14 +321,13 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
             // Nearest hits are widened to every stored section sharing their h1.h2 pair, then
             // returned in heading order, so the answer holds full subsections and not single
             // fragments.
-            var ret2 = results
+            return results
                 .GroupBy(m => new { h1 = m.h1, h2 = m.h2})
                 .OrderBy(m => m.Key.h1)
                 .ThenBy(m => m.Key.h2)
                 .SelectMany(g => VectorRepo.Find(g.Key.h1, g.Key.h2))
-                .Select(m => m.Content).ToList();
-            
-            return ret2.Combine("\n");
+                .Select(m => m.Content)
+                .Combine("\n");
         }
         
         public void Dispose()
