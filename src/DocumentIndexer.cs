@@ -261,20 +261,20 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                                             // the starts are 0, 950, 1900, so a 2000-token line
                                             // yields three pieces.
                                             var windowSize = EmbeddingsMaxTokens ?? 1000;
-                                            var window = 50;
-                                            var maxLoop = TokenLimiter.Count(line);
-                                            while(start < maxLoop)
+                                            var overlap = 50;
+                                            var tokenCount = TokenLimiter.Count(line);
+                                            while(start < tokenCount)
                                             {
-                                                var lineTo = TokenLimiter.TruncateToMaxTokens(line,  windowSize, start);
+                                                var windowText = TokenLimiter.TruncateToMaxTokens(line,  windowSize, start);
                                                 // An empty truncation means no tokens remain at this
                                                 // offset, which ends the loop even if the count and
                                                 // truncation disagree.
-                                                if (lineTo.Length == 0)
+                                                if (windowText.Length == 0)
                                                 {
                                                     break;
                                                 }
-                                                ret.Add(lineTo);
-                                                start = start + (windowSize - window);
+                                                ret.Add(windowText);
+                                                start = start + (windowSize - overlap);
                                             }
                                             return ret;
                                         })

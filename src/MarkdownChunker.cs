@@ -48,29 +48,29 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
             // # This title is very strange # <-- this is not a heading we treat it as a normal part of the original text.
 
             // Front matter is cut off at its closing "---" line, so text after it is a section of its own.
-            string[] codeAndHeadings = Regex.Split(content, @"(^#{1,6}\s.*$|```[\s\S]*?```|\A---[\s\S]*?^---[ \t]*\r?$)", RegexOptions.Multiline);
+            string[] pieces = Regex.Split(content, @"(^#{1,6}\s.*$|```[\s\S]*?```|\A---[\s\S]*?^---[ \t]*\r?$)", RegexOptions.Multiline);
 
             SectionModel currentSection = null;
 
-            foreach (var cOrH in codeAndHeadings)
+            foreach (var piece in pieces)
             {
                 // Whitespace-only pieces between adjacent matches are dropped.
-                if (string.IsNullOrEmpty(cOrH.Slim()))
+                if (string.IsNullOrEmpty(piece.Slim()))
                 {
                     continue;
                 }
 
-                var cbMatch = cOrH.StartsWith("```");
+                var isCodeBlock = piece.StartsWith("```");
                 // A piece is a heading only when it is neither a code block nor front matter ("---").
-                var cbMetadata = cOrH.StartsWith("---");
-                if (Regex.IsMatch(cOrH, @"^#{1,6}\s") || cbMatch || cbMetadata)
+                var isMetadata = piece.StartsWith("---");
+                if (Regex.IsMatch(piece, @"^#{1,6}\s") || isCodeBlock || isMetadata)
                 {
                     sections.Add(new SectionModel()
                     {
-                        IsHeading = !cbMatch && !cbMetadata,
-                        IsCodeBlock = cbMatch,
-                        IsMetadata = cbMetadata,
-                        Content = cOrH.Trim()
+                        IsHeading = !isCodeBlock && !isMetadata,
+                        IsCodeBlock = isCodeBlock,
+                        IsMetadata = isMetadata,
+                        Content = piece.Trim()
                     });
 
                     // Resetting here makes text after a heading or code block start a new section
@@ -83,7 +83,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
                     {
                         sections.Add(currentSection = new());
                     }
-                    currentSection.Content += cOrH;
+                    currentSection.Content += piece;
                 }
             }
 
@@ -95,11 +95,11 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
         {
             return SplitLargeChunkOnWords(chunk, MAX_CHUNK_SIZE);
         }        
-        public virtual List<string> SplitLargeChunkOnWords(string chunk, int chuckSize)
+        public virtual List<string> SplitLargeChunkOnWords(string chunk, int chunkSize)
         {
             var subChunks = new List<string>();
             // Text within the limit is returned whole, with no trailing space added.
-            if (chunk.Length <= chuckSize)
+            if (chunk.Length <= chunkSize)
             {
                 subChunks.Add(chunk);
                 return subChunks;
@@ -113,7 +113,7 @@ namespace QuaraNo.Common.OpenLlm.DocumentIndexing
             {
                 // Flushes the current words when the next word would pass the size, or once at the
                 // end; each flushed chunk ends with a space.
-                if (i >= words.Length || currentLength + 1 + words[i].Length > chuckSize)
+                if (i >= words.Length || currentLength + 1 + words[i].Length > chunkSize)
                 {
                     // Ensure we do not exceed bounds
                     currentSubChunk.Clear();

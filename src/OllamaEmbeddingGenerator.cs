@@ -25,8 +25,8 @@ Geef alleen de originele tekst met de line-feeds terug, zonder uitleg. Vermijd l
 ## DOCUMENT
 
 ";
-        var generateCode = new StringBuilder().AppendLine(prompt)
-                                              .AppendLine(text);
+        var message = new StringBuilder().AppendLine(prompt)
+                                         .AppendLine(text);
 
         var jwtHandler = new JwtTokenHandler();
         var apiUrl = Settings.ApiUrl;
@@ -44,7 +44,7 @@ Geef alleen de originele tekst met de line-feeds terug, zonder uitleg. Vermijd l
         };
 
         await ollamaContext.FetchModelInfo();
-        var response = await ollamaContext.Chat(generateCode.ToString());
+        var response = await ollamaContext.Chat(message.ToString());
         // Returns null on any failed chat; on success each line of the model's reply becomes one
         // entry, so blank lines come through as empty strings.
         return response.Succes == true ? response.Data?.Split("\n").ToList() : null;
